@@ -70,7 +70,8 @@ namespace AlphaTrayPan
 				m_TrayIcon.ContextMenu = menu;
 				m_TrayIcon.Visible = true;
 
-				Application.Run();
+				// While it is shown, the panel is the main form of the message loop.
+				Application.Run(new ApplicationContext(m_Settings.ShowPanel ? m_Panel : null));
 			}
 		}
 
