@@ -1,0 +1,73 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace AlphaTrayPan.Tests
+{
+	public class StartTests : TestBase
+	{
+		private Thread m_Program;
+
+		/// <summary>
+		/// Starts MainClass.Main on its own thread, set to activate the primary area, and waits
+		/// for its panel.
+		/// </summary>
+		private PanelForm Start()
+		{
+			using (RegistryKey functions = Machine("PrimaryAreaFunctions"))
+				functions.SetValue("ActivateWhenTrayPanStartup", 1);
+			UseSite();
+			m_Program = new Thread(MainClass.Main);
+			m_Program.SetApartmentState(ApartmentState.STA);
+			m_Program.Start();
+			Stopwatch waited = Stopwatch.StartNew();
+			while (waited.Elapsed.TotalSeconds < 30)
+			{
+				foreach (Form form in Application.OpenForms)
+				{
+					if (form is PanelForm && form.Visible)
+						return (PanelForm)form;
+				}
+				Thread.Sleep(100);
+			}
+			throw new TimeoutException("The panel did not open.");
+		}
+
+		private void ClickExit(PanelForm panel)
+		{
+			panel.Invoke(new MethodInvoker(delegate { ((Button)panel.Controls["ExitButton"]).PerformClick(); }));
+			Assert.True(m_Program.Join(TimeSpan.FromSeconds(30)));
+		}
+
+		[Fact]
+		public void StartConnectsActivatesThePrimaryAreaAndRunsOnce()
+		{
+			PanelForm panel = Start();
+			Assert.Contains("SetClientState type=eRecallType_Normal area=4 preset=3", Trace.ToString());
+
+			Stopwatch second = Stopwatch.StartNew();
+			MainClass.Main();
+			Assert.True(second.Elapsed.TotalSeconds < 5);
+			Assert.True(m_Program.IsAlive);
+			ClickExit(panel);
+		}
+
+		[Fact]
+		public void ExitKeepsThePanelPlaceAndEnds()
+		{
+			PanelForm panel = Start();
+			panel.Invoke(new MethodInvoker(delegate { panel.Location = new Point(33, 44); }));
+			ClickExit(panel);
+			using (RegistryKey general = Registry.CurrentUser.OpenSubKey(RegKey + @"\General"))
+			{
+				Assert.Equal(33, general.GetValue("PanelLocationX"));
+				Assert.Equal(44, general.GetValue("PanelLocationY"));
+			}
+			Assert.False(new DLightServices.Server().Connected);
+		}
+	}
+}
