@@ -28,12 +28,12 @@ namespace DLightServices
             }
             catch(COMException ex)
             {
-                FailedToConnect(failure, GetErrString(ex), ex);
+                ReportConnectFailure(failure, GetErrString(ex), ex);
                 return;
             }
             catch(Exception ex)
             {
-                FailedToConnect(failure, GetErrString(ex), ex);
+                ReportConnectFailure(failure, GetErrString(ex), ex);
                 return;
             }
             m_Connected = true;
@@ -46,7 +46,7 @@ namespace DLightServices
             }
         }
 
-        private static void FailedToConnect(eConnectionStatus Status, string errStr, Exception ex)
+        private static void ReportConnectFailure(eConnectionStatus Status, string errStr, Exception ex)
         {
             m_Server = null;
 

@@ -5,7 +5,6 @@
  * answer plainly and succeed, and the screen saver never runs.
  */
 #include <stdio.h>
-#include <stdlib.h>
 #include <string.h>
 #include <strings.h>
 #include <ctype.h>

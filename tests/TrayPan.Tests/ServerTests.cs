@@ -7,30 +7,12 @@ namespace AlphaTrayPan.Tests
 {
 	public class ServerTests : TestBase
 	{
-		private readonly List<string> m_Statuses = new List<string>();
-
-		public ServerTests()
-		{
-			Server.ServerStatusEvent += OnStatus;
-		}
-
-		public override void Dispose()
-		{
-			base.Dispose();
-			Server.ServerStatusEvent -= OnStatus;
-		}
-
-		private void OnStatus(Server.eConnectionStatus status, string errStr)
-		{
-			m_Statuses.Add(status + ":" + errStr);
-		}
-
 		[Fact]
 		public void ConnectionRaisesItsStatusAndTracksPresets()
 		{
 			Server server = Connect();
 			Assert.True(server.Connected);
-			Assert.Equal(new[] { "Connected:" }, m_Statuses);
+			Assert.Equal(new[] { "Connected:" }, Statuses);
 
 			List<int> recalled = new List<int>();
 			Assert.True(Server.RegisterPresetHandler(delegate(int area, int preset) { recalled.Add(area * 10 + preset); }));
@@ -41,14 +23,14 @@ namespace AlphaTrayPan.Tests
 			Server.DisconnectToServer("gone");
 			Server.DisconnectToServer("again");
 			Assert.False(server.Connected);
-			Assert.Equal(new[] { "Connected:", "Disconnected:gone" }, m_Statuses);
+			Assert.Equal(new[] { "Connected:", "Disconnected:gone" }, Statuses);
 		}
 
 		[Fact]
 		public void MissingSiteFailsToConnect()
 		{
 			Connect("<not a site");
-			Assert.Equal(new[] { "FailedToConnect:Server Not Available" }, m_Statuses);
+			Assert.Equal(new[] { "FailedToConnect:Server Not Available" }, Statuses);
 			Assert.False(new Server().Connected);
 		}
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
+using DLightServices;
 using Microsoft.Win32;
 using Xunit;
 
@@ -20,6 +21,8 @@ namespace AlphaTrayPan.Tests
 		{
 			using (RegistryKey functions = Machine("PrimaryAreaFunctions"))
 				functions.SetValue("ActivateWhenTrayPanStartup", 1);
+			using (RegistryKey general = Machine("General"))
+				general.SetValue("ReconnectionInterval", 100);
 			UseSite();
 			m_Program = new Thread(MainClass.Main);
 			m_Program.SetApartmentState(ApartmentState.STA);
@@ -44,10 +47,16 @@ namespace AlphaTrayPan.Tests
 		}
 
 		[Fact]
-		public void StartConnectsActivatesThePrimaryAreaAndRunsOnce()
+		public void StartConnectsActivatesThePrimaryAreaReconnectsAndRunsOnce()
 		{
 			PanelForm panel = Start();
 			Assert.Contains("SetClientState type=eRecallType_Normal area=4 preset=3", Trace.ToString());
+			Server.DisconnectToServer("");
+			Stopwatch waited = Stopwatch.StartNew();
+			while (Statuses.Count < 3 && waited.Elapsed.TotalSeconds < 10)
+				Thread.Sleep(100);
+			lock (Statuses)
+				Assert.Equal(new[] { "Connected:", "Disconnected:", "Connected:" }, Statuses);
 
 			Stopwatch second = Stopwatch.StartNew();
 			MainClass.Main();
@@ -67,7 +76,7 @@ namespace AlphaTrayPan.Tests
 				Assert.Equal(33, general.GetValue("PanelLocationX"));
 				Assert.Equal(44, general.GetValue("PanelLocationY"));
 			}
-			Assert.False(new DLightServices.Server().Connected);
+			Assert.Equal(new[] { "Connected:", "Disconnected:" }, Statuses);
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using DLightServices;
 using Microsoft.Win32;
@@ -9,8 +10,8 @@ using Xunit;
 namespace AlphaTrayPan.Tests
 {
 	/// <summary>
-	/// Each test starts with an empty registry and no server; the server stand-in's trace lines
-	/// are read through Console.SetError.
+	/// Each test starts with an empty registry and no server; the server's status events are
+	/// kept in Statuses, and the server stand-in's trace lines are read through Console.SetError.
 	/// </summary>
 	public abstract class TestBase : IDisposable
 	{
@@ -39,16 +40,25 @@ namespace AlphaTrayPan.Tests
 </site>";
 
 		protected readonly StringWriter Trace = new StringWriter();
+		protected readonly List<string> Statuses = new List<string>();
 		private readonly TextWriter m_Error = Console.Error;
 
 		protected TestBase()
 		{
 			Console.SetError(Trace);
+			Server.ServerStatusEvent += OnStatus;
 		}
 
-		public virtual void Dispose()
+		private void OnStatus(Server.eConnectionStatus status, string errStr)
+		{
+			lock (Statuses)
+				Statuses.Add(status + ":" + errStr);
+		}
+
+		public void Dispose()
 		{
 			Server.DisconnectToServer("");
+			Server.ServerStatusEvent -= OnStatus;
 			SettingsBag.DLServer = null;
 			Console.SetError(m_Error);
 			Registry.LocalMachine.DeleteSubKeyTree("Software", false);
