@@ -2,12 +2,14 @@
  * Stand-in for the Windows functions of user32, gdi32 and kernel32 that TrayPan calls through
  * P/Invoke and that Mono lacks; App.config maps those DLLs to this library (libwin32.so).
  * The private profile functions read and write ini files for real; the display functions
- * answer plainly and succeed, and the screen saver never runs.
+ * answer plainly and succeed, and the screen saver runs while the X display's screen saver is on.
  */
 #include <stdio.h>
 #include <string.h>
 #include <strings.h>
 #include <ctype.h>
+#include <X11/Xlib.h>
+#include <X11/extensions/scrnsaver.h>
 
 #define LINE_MAX_LEN 1024
 #define SPI_GETSCREENSAVERRUNNING 114
@@ -134,10 +136,20 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
 	return rename(tmp, path) == 0;
 }
 
+/* The screen saver of the display named by DISPLAY; no display answers "not running". */
+static int screen_saver_running(void)
+{
+	static Display *display;
+	XScreenSaverInfo info;
+	if (!display)
+		display = XOpenDisplay(NULL);
+	return display && XScreenSaverQueryInfo(display, DefaultRootWindow(display), &info) && info.state == ScreenSaverOn;
+}
+
 int SystemParametersInfo(int action, int param, int *value, int win_ini)
 {
 	if (action == SPI_GETSCREENSAVERRUNNING)
-		*value = 0;
+		*value = screen_saver_running();
 	return 1;
 }
 
