@@ -46,6 +46,28 @@ namespace AlphaTrayPan.Tests
 			Assert.True(m_Program.Join(TimeSpan.FromSeconds(30)));
 		}
 
+		/// <summary>
+		/// Waits for the text in the server stand-in's trace after the place given, reading it on
+		/// the program's thread that writes it, and gives the place after the text.
+		/// </summary>
+		private int WaitForTrace(PanelForm panel, int from, string text)
+		{
+			Stopwatch waited = Stopwatch.StartNew();
+			while (waited.Elapsed.TotalSeconds < 10)
+			{
+				int found = ((string)panel.Invoke(new Func<string>(Trace.ToString))).IndexOf(text, from);
+				if (found >= 0)
+					return found + text.Length;
+				Thread.Sleep(100);
+			}
+			throw new TimeoutException("Not in the trace: " + text);
+		}
+
+		private static void ScreenSaver(string action)
+		{
+			Process.Start("xset", "s " + action).WaitForExit();
+		}
+
 		[Fact]
 		public void StartConnectsActivatesThePrimaryAreaReconnectsAndRunsOnce()
 		{
@@ -62,6 +84,29 @@ namespace AlphaTrayPan.Tests
 			MainClass.Main();
 			Assert.True(second.Elapsed.TotalSeconds < 5);
 			Assert.True(m_Program.IsAlive);
+			ClickExit(panel);
+		}
+
+		[Fact]
+		public void TheScreenSaverSuspendsThePrimaryAreaUntilItStops()
+		{
+			using (RegistryKey functions = Machine("PrimaryAreaFunctions"))
+				functions.SetValue("SuspendWhenScreenSaverStartup", 1);
+			using (RegistryKey general = Machine("General"))
+				general.SetValue("ServerInterval", 100);
+			PanelForm panel = Start();
+			try
+			{
+				int activated = WaitForTrace(panel, 0, "SetClientState type=eRecallType_Normal area=4");
+				ScreenSaver("activate");
+				int suspended = WaitForTrace(panel, activated, "SetClientState type=eRecallType_Security area=4");
+				ScreenSaver("reset");
+				WaitForTrace(panel, suspended, "SetClientState type=eRecallType_Normal area=4");
+			}
+			finally
+			{
+				ScreenSaver("reset");
+			}
 			ClickExit(panel);
 		}
 
