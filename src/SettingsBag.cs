@@ -565,6 +565,8 @@ namespace AlphaTrayPan
 						SecondaryArea = inifile.IniReadValue("General", "SecondaryArea", SecondaryArea);
 						SecondaryChannel = inifile.IniReadValue("General", "SecondaryChannel", SecondaryChannel);
 						SecondaryJoin = inifile.IniReadValue("General", "SecondaryJoin", SecondaryJoin);
+						if (UseStationLookup)
+							GetSettingsFromStationLookup();
 						ItemCount = inifile.IniReadValue("Buttons", "ItemCount", ItemCount);
 
 						for (int i = 0; i < ItemCount; i++)
