@@ -1216,9 +1216,8 @@ namespace DLightServices
         {
             public PhysicalChannel Item(int Index)
             {
-                // Only the upper bound is checked; a negative index still reaches the list and
-                // throws.
-                if (Index < Count)
+                // An index outside the list, such as -1 for no row, gives null.
+                if (Index >= 0 && Index < Count)
                 {
                     return (PhysicalChannel)List[Index];
                 }

@@ -115,6 +115,14 @@ namespace AlphaTrayPan.Tests
 			Assert.True(((CheckBox)grid[1, 1]).Checked);
 			Assert.Equal(40, ((Slider)grid[3, 3]).SliderValue);
 			form.Close();
+
+			// No row selected gives index -1, which sets and enables nothing.
+			Server.RegisteredPhysicalChannels channels = new Server.RegisteredPhysicalChannels();
+			channels.RefreshRegisteredChannels(null);
+			System.Collections.ArrayList affected;
+			Assert.False(channels.SetChannelLevel(-1, 10));
+			Assert.False(channels.EnableDetector(-1, false, out affected));
+			Assert.Null(affected);
 		}
 
 		[Fact]
