@@ -379,7 +379,7 @@ namespace AlphaTrayPan
 			if(gridChannels.ClientSize.Height < TotalHeight)
 			{
 				// scroll bar is there
-				int ScrollBarWidth = WinAPI.GetSystemMetrics(10);
+				int ScrollBarWidth = WinAPI.GetSystemMetrics(WinAPI.SM_CXVSCROLL);
 				gridChannels.Columns[m_SliderColumnIndex].Width = gridChannels.ClientSize.Width 
 					- gridChannels.Columns[m_ExcludeColumnIndex].Width
 					- gridChannels.Columns[m_ChannelNameColumnIndex].Width
@@ -495,7 +495,7 @@ namespace AlphaTrayPan
 				pCell.SetValue(pPosition, (int) pValue);
 				// Row 0 is the header, so grid row r maps to channel r - 1; the same offset is
 				// used by every handler that indexes channels from a grid position.
-				if(m_Area.Channels.Item(pPosition.Row - 1).Level != (int) pValue)
+				if(m_Area.Channels.Item(pPosition.Row - 1).Level != CPercentLev.ConvertPercent2Level((int) pValue))
 				{
 					// While muted, edits only mark the preset modified; the channel level is
 					// neither changed nor sent, so muted edits reach the server only through a

@@ -206,7 +206,7 @@ namespace AlphaTrayPan
       int lClientHeight = this.gridChannels.ClientSize.Height;
       if( lClientHeight < lGridCurTotalHeight )
       {
-        int lSystemWidth = WinAPI.GetSystemMetrics( WinAPI.SM_CXHTHUMB );
+        int lSystemWidth = WinAPI.GetSystemMetrics( WinAPI.SM_CXVSCROLL );
         this.gridChannels.Columns[m_ColumnIndex_LevelSlide].Width =
           this.gridChannels.ClientSize.Width -
           this.gridChannels.Columns[m_ColumnIndex_ChannelName].Width -
@@ -275,7 +275,8 @@ namespace AlphaTrayPan
       {
         pCell.SetValue( pPosition, (int)pValue );
         if( m_RegisteredPhysicalChannels.Item(
-          pPosition.Row - 1).Level != (int)pValue )
+          pPosition.Row - 1).Level !=
+          CPercentLev.ConvertPercent2Level( (int)pValue ) )
         {
           m_RegisteredPhysicalChannels.SetChannelLevel(
             pPosition.Row - 1, CPercentLev.ConvertPercent2Level(

@@ -25,6 +25,7 @@ namespace AlphaTrayPan
     public const int RPC_C_IMP_LEVEL_IMPERSONATE      = 3;
     public const int RPC_C_IMP_LEVEL_DELEGATE         = 4;
 
+    public const int SM_CXVSCROLL                     = 2;
     public const int SM_CXHTHUMB                      = 10;
 
     [DllImport( "user32.dll",
