@@ -408,6 +408,9 @@ namespace AlphaTrayPan
 								// cannot pull in other content.
 								readerSettings.DtdProcessing = DtdProcessing.Prohibit;
 								readerSettings.XmlResolver = null;
+								// The reader closes the file when it is disposed, also when the
+								// file cannot be deserialized.
+								readerSettings.CloseInput = true;
 								using (XmlReader reader = XmlReader.Create(fs, readerSettings))
 								{
 									m_stationLookup = (StationLookup)xmlSerializer.Deserialize(reader);

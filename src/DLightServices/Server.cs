@@ -487,6 +487,13 @@ namespace DLightServices
                         theStartArea++;
                     }
                 }
+                catch(COMException ex)
+                {
+                    if (ex.ErrorCode != unchecked((int)0x80004005))
+                    {
+                        DisconnectToServer(GetErrString(ex));
+                    }
+                }
                 catch
                 {
                 }
