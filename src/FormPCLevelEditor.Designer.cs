@@ -162,23 +162,23 @@ namespace AlphaTrayPan
           m_RegisteredPhysicalChannels.Item( i ).Level );
 
         this.gridChannels.Rows.Insert( i + 1 );
-        this.gridChannels[i + 1, 0] =
+        this.gridChannels[i + 1, m_ColumnIndex_ChannelName] =
           new ExGrid.Cells.Real.Cell(
           m_RegisteredPhysicalChannels.Item( i ).Name );
-        this.gridChannels[i + 1, 1] =
+        this.gridChannels[i + 1, m_ColumnIndex_DisableDetector] =
           new ExGrid.Cells.Real.CheckBox(
           !m_RegisteredPhysicalChannels.Item( i ).DetectorEnabled );
-        this.gridChannels[i + 1, 2] =
+        this.gridChannels[i + 1, m_ColumnIndex_LevelText] =
           new ExGrid.Cells.Real.PercentageEditor( lLevel );
-        this.gridChannels[i + 1, 3] =
+        this.gridChannels[i + 1, m_ColumnIndex_LevelSlide] =
           new ExGrid.Cells.Real.Slider( lLevel );
 
         ExGrid.Cells.Real.CheckBox lCellCheckBox =
-          (ExGrid.Cells.Real.CheckBox)this.gridChannels[i + 1, 1];
+          (ExGrid.Cells.Real.CheckBox)this.gridChannels[i + 1, m_ColumnIndex_DisableDetector];
         ExGrid.Cells.Real.PercentageEditor lCellLevelValue =
-          (ExGrid.Cells.Real.PercentageEditor)this.gridChannels[i + 1, 2];
+          (ExGrid.Cells.Real.PercentageEditor)this.gridChannels[i + 1, m_ColumnIndex_LevelText];
         ExGrid.Cells.Real.Slider lCellLevelSlider =
-          (ExGrid.Cells.Real.Slider)this.gridChannels[i + 1, 3];
+          (ExGrid.Cells.Real.Slider)this.gridChannels[i + 1, m_ColumnIndex_LevelSlide];
 
         lCellCheckBox.EventValueChanged +=
           new ExGrid.Cells.DelegateValueChanged(
@@ -191,10 +191,10 @@ namespace AlphaTrayPan
             this.SliderChangedFunc );
       }
 
-      this.gridChannels.AutoSizeColumn( 0, 10 );
-      this.gridChannels.AutoSizeColumn( 1, 10 );
-      this.gridChannels.AutoSizeColumn( 2, 10 );
-      this.gridChannels.AutoSizeColumn( 3, 10 );
+      this.gridChannels.AutoSizeColumn( m_ColumnIndex_ChannelName, 10 );
+      this.gridChannels.AutoSizeColumn( m_ColumnIndex_DisableDetector, 10 );
+      this.gridChannels.AutoSizeColumn( m_ColumnIndex_LevelText, 10 );
+      this.gridChannels.AutoSizeColumn( m_ColumnIndex_LevelSlide, 10 );
 
       int lGridCurHeight = this.gridChannels.RowsCount;
       int lGridCurTotalHeight = 0;
@@ -239,7 +239,7 @@ namespace AlphaTrayPan
         {
           int j = (int)lArrayList[i];
           ExGrid.Cells.Real.CheckBox lCellDetector =
-            (ExGrid.Cells.Real.CheckBox)this.gridChannels[j + 1, 1];
+            (ExGrid.Cells.Real.CheckBox)this.gridChannels[j + 1, m_ColumnIndex_DisableDetector];
           lCellDetector.Checked = lCheck;
         }
       }
@@ -249,9 +249,9 @@ namespace AlphaTrayPan
       ExGrid.Position pPosition, object pValue )
     {
       ExGrid.Cells.Real.Slider lSlider =
-        (ExGrid.Cells.Real.Slider)(this.gridChannels[pPosition.Row, 3]);
+        (ExGrid.Cells.Real.Slider)(this.gridChannels[pPosition.Row, m_ColumnIndex_LevelSlide]);
       ExGrid.Position TargetPosition =
-        new ExGrid.Position( pPosition.Row, 3 );
+        new ExGrid.Position( pPosition.Row, m_ColumnIndex_LevelSlide );
       this.LevelChanged( lSlider, pValue, TargetPosition );
     }
 
@@ -260,9 +260,9 @@ namespace AlphaTrayPan
       ExGrid.Position pPosition, object pValue )
     {
       ExGrid.Cells.Real.PercentageEditor lEditor =
-        (ExGrid.Cells.Real.PercentageEditor)(this.gridChannels[pPosition.Row, 2]);
+        (ExGrid.Cells.Real.PercentageEditor)(this.gridChannels[pPosition.Row, m_ColumnIndex_LevelText]);
       ExGrid.Position TargetPosition =
-        new ExGrid.Position( pPosition.Row, 2 );
+        new ExGrid.Position( pPosition.Row, m_ColumnIndex_LevelText );
       this.LevelChanged( lEditor, pValue, TargetPosition );
     }
     
