@@ -366,10 +366,9 @@ namespace AlphaTrayPan
 			gridChannels.AutoSizeColumn(m_ChannelNameColumnIndex, 10);
 			gridChannels.AutoSizeColumn(m_LevelColumnIndex, 10);
 			// last column gets adjusted for scroll bar too
-			int RowCount2 = gridChannels.RowsCount;
 			int TotalHeight = 0;
 
-			for(int i = 0; i < RowCount2; i++)
+			for(int i = 0; i < gridChannels.RowsCount; i++)
 			{
 				TotalHeight = TotalHeight + gridChannels.Rows[i].Height;
 			}

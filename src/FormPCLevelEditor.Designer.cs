@@ -196,15 +196,13 @@ namespace AlphaTrayPan
       this.gridChannels.AutoSizeColumn( m_ColumnIndex_LevelText, 10 );
       this.gridChannels.AutoSizeColumn( m_ColumnIndex_LevelSlide, 10 );
 
-      int lGridCurHeight = this.gridChannels.RowsCount;
       int lGridCurTotalHeight = 0;
-      for( int i = 0; i < lGridCurHeight; i++ )
+      for( int i = 0; i < this.gridChannels.RowsCount; i++ )
       {
         lGridCurTotalHeight += this.gridChannels.Rows[i].Height;
       }
 
-      int lClientHeight = this.gridChannels.ClientSize.Height;
-      if( lClientHeight < lGridCurTotalHeight )
+      if( this.gridChannels.ClientSize.Height < lGridCurTotalHeight )
       {
         int lSystemWidth = WinAPI.GetSystemMetrics( WinAPI.SM_CXVSCROLL );
         this.gridChannels.Columns[m_ColumnIndex_LevelSlide].Width =
