@@ -350,7 +350,7 @@ namespace AlphaTrayPan
 				}
 
 				// check preset access
-				if(!(bool)Item.bEditable)
+				if(!Item.bEditable)
 				{
 					Exclude.Editable = false;
 					LevelPercent.Editable = false;
