@@ -330,8 +330,8 @@ namespace AlphaTrayPan
 		}
 		public void WriteServerName(string sServerName)
 		{
-			RegistryKey rgForCurrentUser = Registry.LocalMachine.CreateSubKey(RegKey);
-			RegistryKey rgGeneral = rgForCurrentUser.CreateSubKey("General");
+			RegistryKey rgLocalMachine = Registry.LocalMachine.CreateSubKey(RegKey);
+			RegistryKey rgGeneral = rgLocalMachine.CreateSubKey("General");
 			rgGeneral.SetValue("ServerName", sServerName);
 		}
 		private void GetSettingsFromStationLookup()

@@ -1088,16 +1088,16 @@ namespace DLightServices
             {
             }
          
-            public void SynchronizeFromServer(int m_Area)
+            public void SynchronizeFromServer(int Area)
             {
                 try
                 {
                     // Cleared first, so the list always holds exactly these three recall types in
                     // Normal, Security, VacateOverride order when the constructors do not throw.
                     this.List.Clear();
-                    this.List.Add(new PresetRecallParam(DLightServerProxyLib.eRecallTypeTag.eRecallType_Normal, m_Area));
-                    this.List.Add(new PresetRecallParam(DLightServerProxyLib.eRecallTypeTag.eRecallType_Security, m_Area));
-                    this.List.Add(new PresetRecallParam(DLightServerProxyLib.eRecallTypeTag.eRecallType_VacateOverride, m_Area));
+                    this.List.Add(new PresetRecallParam(DLightServerProxyLib.eRecallTypeTag.eRecallType_Normal, Area));
+                    this.List.Add(new PresetRecallParam(DLightServerProxyLib.eRecallTypeTag.eRecallType_Security, Area));
+                    this.List.Add(new PresetRecallParam(DLightServerProxyLib.eRecallTypeTag.eRecallType_VacateOverride, Area));
                 }
                 catch(COMException ex)
                 {
