@@ -221,7 +221,7 @@ namespace AlphaTrayPan
 			// those preset entries are offered here.
 			if(m_AreaNumber == m_Settings.PrimaryArea)
 			{
-				PresetAreaIndex = 1;
+				PresetAreaIndex = AreaType.AreaPrimary;
 			}
 			else
 			{

@@ -204,7 +204,7 @@ namespace AlphaTrayPan
 				for (int i = 0; i < ItemCount; i++)
 				{
 					int nIndex = 0;
-					if (ItemArea[i] == 1)
+					if (ItemArea[i] == AreaType.AreaPrimary)
 					{
 						nIndex = 0;
 						for (; nIndex < priArea.Presets.Count; nIndex++)
